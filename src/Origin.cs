@@ -117,7 +117,8 @@ namespace WikiDumpMods
             i.Mod = strongest.Value;
             if (contains == false) {
                 i.Status = "mod";
-                i.Signals.Add("not-in-vanilla-baseline");
+                // A key released for re-resolution by Refine comes through here again.
+                if (!i.Signals.Contains("not-in-vanilla-baseline")) i.Signals.Add("not-in-vanilla-baseline");
             } else if (contains == true) {
                 // A baseline key stays vanilla unless a bundle-identity or stronger signal names a
                 // mod; a runtime clone (strength 1) alone is not enough.

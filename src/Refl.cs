@@ -127,7 +127,7 @@ namespace WikiDumpMods
         /// parameter type. Missing trailing optional parameters get their defaults, and DBNull
         /// means there is no default, so null is passed.
         /// </summary>
-        public static object Invoke(Type t, object target, string name, BindingFlags flags, object[] args)
+        public static object Invoke(Type t, object target, string name, BindingFlags flags, params object[] args)
         {
             args = args ?? new object[0];
             foreach (var m in t.GetMethods(flags).Where(x => x.Name == name && !x.IsGenericMethodDefinition).OrderBy(x => x.GetParameters().Length))
