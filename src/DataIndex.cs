@@ -248,8 +248,8 @@ namespace WikiDumpMods
         }
         static float Mathf01(float v) { return v < 0f ? 0f : v > 1f ? 1f : v; }
 
-        // A new row of the given type carrying everything in ctx.
-        JObj Clone(JObj ctx, string type) { JObj j = new JObj { { "type", type } }; foreach (KeyValuePair<string, object> kv in ctx) j[kv.Key] = kv.Value; return j; }
+        // A new row of the given type carrying everything else in ctx.
+        JObj Clone(JObj ctx, string type) { JObj j = new JObj { { "type", type } }; foreach (KeyValuePair<string, object> kv in ctx) if (kv.Key != "type") j[kv.Key] = kv.Value; return j; }
 
         void Src(string item, JObj rec, JArr found)
         {
