@@ -1471,9 +1471,9 @@ namespace WikiDumpMods
                     {
                         string owner = Refl.S(Refl.Get(p, "owner")) ?? "?";
                         JArr a; if (!map.TryGetValue(owner, out a)) map[owner] = a = new JArr();
-                        // Removes the plural ending: "Prefixes" becomes "Prefixe" after trimming
-                        // the s, and is then fixed to "Prefix".
-                        a.Add(new JObj { { "target", target }, { "kind", list.TrimEnd('s').Replace("Prefixe", "Prefix") } });
+                        // Removes the plural ending: "Prefixes" and "Postfixes" become "Prefixe" and
+                        // "Postfixe" after trimming the s, and are then fixed to "Prefix" and "Postfix".
+                        a.Add(new JObj { { "target", target }, { "kind", list.TrimEnd('s').Replace("fixe", "fix") } });
                     }
             }
             return map;

@@ -20,7 +20,7 @@ namespace WikiDumpMods.Tests
         internal static void LoadGame() { RuntimeHelpers.RunClassConstructor(typeof(ObjectDB).TypeHandle); }
 
         public static readonly string Root = FindRoot();
-        static readonly string Build = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+        static readonly string Build = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
 
         static string FindRoot()
         {
