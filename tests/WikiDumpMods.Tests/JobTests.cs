@@ -82,7 +82,7 @@ namespace WikiDumpMods.Tests
             var modded = O(o, "modded");
             Assert.Equal(new[] { "prefab:TestArrow", "prefab:TestBeast", "prefab:TestPiece", "prefab:TestSword", "recipe:Recipe_TestSword", "se:SE_TestBuff" }, modded.Select(kv => kv.Key));
             Assert.All(modded, kv => Assert.Equal(Guid, O(kv.Value)["mod"]));
-            Assert.All(modded, kv => Assert.Contains("not-in-vanilla-baseline", (JArr)O(kv.Value)["signals"]));
+            Assert.All(modded, kv => Assert.Single((JArr)O(kv.Value)["signals"], x => (string)x == "not-in-vanilla-baseline"));
             foreach (var (key, signal) in new[] { ("prefab:TestArrow", "jotunn.Items"), ("prefab:TestBeast", "manager:TestMod.Manager.Creatures.Entries"), ("prefab:TestPiece", "bundle:testmod_assets"), ("prefab:TestSword", "type:component"), ("se:SE_TestBuff", "type:SE_TestBuff"), ("recipe:Recipe_TestSword", "name-match") })
                 Assert.Contains(signal + "(" + Guid + ")", (JArr)O(modded, key)["signals"]);
             var bundle = ((JArr)o["bundles"]).Cast<JObj>().Single();
