@@ -16,13 +16,10 @@ namespace BepInEx.Configuration
         public string Key { get; }
 
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
-
-        public override string ToString() { return Section + "." + Key; }
     }
 
     public abstract class AcceptableValueBase
     {
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -32,8 +29,6 @@ namespace BepInEx.Configuration
         public T MaxValue { get; }
 
         public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
-
-        public override bool IsValid(object value) { return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0; }
 
         public override string ToDescriptionString() { return "# Acceptable value range: From " + MinValue + " to " + MaxValue; }
     }

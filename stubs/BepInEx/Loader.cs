@@ -75,7 +75,6 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
 
         /// <summary>
         /// Stand-in only, called by the host: loads every .dll under the plugins folder and adds
@@ -110,11 +109,11 @@ namespace BepInEx.Bootstrap
                 }
             }
             log.LogInfo(found.Count + " plugins to load");
-            ManagerObject = new GameObject("BepInEx_Manager");
+            var manager = new GameObject("BepInEx_Manager");
             foreach (var p in found)
             {
                 log.LogInfo("Loading [" + p.Value.Metadata.Name + " " + p.Value.Metadata.Version + "]");
-                try { p.Value.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(p.Key); }
+                try { p.Value.Instance = (BaseUnityPlugin)manager.AddComponent(p.Key); }
                 catch (Exception e) { log.LogError("Could not load " + p.Value.Metadata.GUID + ": " + e); }
             }
         }
@@ -128,9 +127,9 @@ namespace BepInEx.Logging
     {
         static StreamWriter _file;
         static readonly object Lock = new object();
-        public string SourceName { get; }
+        readonly string _source;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { _source = sourceName; }
 
         public void LogInfo(object data) { Log("Info   ", data); }
         public void LogWarning(object data) { Log("Warning", data); }
@@ -138,7 +137,7 @@ namespace BepInEx.Logging
 
         void Log(string level, object data)
         {
-            string line = "[" + level + ":" + SourceName + "] " + data;
+            string line = "[" + level + ":" + _source + "] " + data;
             lock (Lock)
             {
                 Console.WriteLine(line);

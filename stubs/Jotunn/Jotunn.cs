@@ -117,8 +117,6 @@ namespace Jotunn.Utils
         public class ModInfo
         {
             public string GUID { get; internal set; }
-            public string Name { get; internal set; }
-            public System.Version Version { get; internal set; }
             public IEnumerable<CustomItem> Items { get; internal set; }
         }
 
@@ -129,7 +127,7 @@ namespace Jotunn.Utils
                 .Concat(LocalizationManager.Instance.Localizations.Select(l => l.SourceMod))
                 .Where(m => m != null && (includeJotunn || m.GUID != Main.ModGuid))
                 .GroupBy(m => m.GUID)
-                .Select(g => new ModInfo { GUID = g.Key, Name = g.First().Name, Version = g.First().Version, Items = ItemManager.Instance.Items.Where(i => i.SourceMod != null && i.SourceMod.GUID == g.Key).ToList() })
+                .Select(g => new ModInfo { GUID = g.Key, Items = ItemManager.Instance.Items.Where(i => i.SourceMod != null && i.SourceMod.GUID == g.Key).ToList() })
                 .ToList();
         }
     }

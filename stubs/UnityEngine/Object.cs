@@ -138,10 +138,6 @@ namespace UnityEngine
             if (this is MonoBehaviour) Host.Behaviours.Add((MonoBehaviour)this);
             Awake(this);
         }
-
-        public Component GetComponent(Type t) { return gameObject.GetComponent(t); }
-
-        public T GetComponent<T>() where T : Component { return gameObject.GetComponent<T>(); }
     }
 
     public sealed class Transform : Component
@@ -160,11 +156,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetParent(Transform p) { parent = p; }
-
-        public int childCount { get { return Children.Count; } }
-
-        public Transform GetChild(int i) { return Children[i]; }
     }
 
     public class Behaviour : Component

@@ -88,8 +88,6 @@ namespace UnityEngine
             return px;
         }
 
-        public Color[] GetPixels() { return GetPixels(0, 0, width, height, 0); }
-
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != Pixels.Length) throw new ArgumentException("pixel count does not match the texture");

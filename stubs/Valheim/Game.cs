@@ -126,8 +126,6 @@ public class Localization
         return true;
     }
 
-    public void AddWord(string key, string text) { m_translations[key] = text; }
-
     /// <summary>Each $token replaced by its text; an unknown one as [token].</summary>
     public string Localize(string text)
     {

@@ -15,8 +15,6 @@ public class ItemDrop : MonoBehaviour
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Ammo = 9, Trophy = 13, Misc = 16, Tool = 19, AmmoNonEquipable = 23 }
 
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
-        public int m_quality = 1;
 
         public class SharedData
         {
