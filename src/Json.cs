@@ -121,7 +121,8 @@ namespace WikiDumpMods
                 w.Write(node is float ? ((float)node).ToString("R", CultureInfo.InvariantCulture) : d.ToString("R", CultureInfo.InvariantCulture));
                 return;
             }
-            if (node is IConvertible && !(node is char) && !(node is Enum) && !(node is DateTime))
+            // Enums are written by name, below.
+            if (node is IConvertible && !(node is Enum))
             {
                 TypeCode tc = ((IConvertible)node).GetTypeCode();
                 if (tc >= TypeCode.SByte && tc <= TypeCode.Decimal) { w.Write(((IFormattable)node).ToString(null, CultureInfo.InvariantCulture)); return; }
