@@ -41,12 +41,15 @@ namespace WikiDumpMods
             top["gameVersion"] = GameVersion;
             top["created"] = Created;
             top["source"] = Source ?? "WikiDumpMods vanilla run";
-            top["partial"] = false;
+            top["partial"] = Partial;
             JArr keys = new JArr();
             // Ordinal sorting, here and for the entries below, makes repeated saves of the same
             // data byte-identical whatever the set order.
             foreach (string s in Enumerable.OrderBy(Keys, x => x, StringComparer.Ordinal)) keys.Add(s);
             top["keys"] = keys;
+            JArr covered = new JArr();
+            foreach (string s in Enumerable.OrderBy(Covered, x => x, StringComparer.Ordinal)) covered.Add(s);
+            top["covered"] = covered;
 
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
             using (var f = File.Create(path))

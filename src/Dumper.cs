@@ -281,9 +281,8 @@ namespace WikiDumpMods
             foreach (string f in Directory.GetFiles(_opt.OutDir, "*.json"))
             {
                 // Comparing full paths case-insensitively matches the same file written in
-                // different forms. A null BaselinePath becomes "", which resolves to the current
-                // directory and so matches no file.
-                if (string.Equals(Path.GetFullPath(f), Path.GetFullPath(_opt.BaselinePath ?? ""), StringComparison.OrdinalIgnoreCase)) continue;
+                // different forms. A null or empty BaselinePath matches no file.
+                if (!string.IsNullOrEmpty(_opt.BaselinePath) && string.Equals(Path.GetFullPath(f), Path.GetFullPath(_opt.BaselinePath), StringComparison.OrdinalIgnoreCase)) continue;
                 try { File.Delete(f); } catch { }
             }
         }

@@ -534,8 +534,9 @@ namespace WikiDumpMods
                 return;
             }
             var to = Get(key);
-            // Without markModded, ownership only spreads to keys that are already a mod's.
-            if (!markModded && !to.IsMod) return;
+            // Without markModded, ownership only spreads to keys that are already a mod's; with it,
+            // also to keys the baseline does not hold, so a vanilla key never gets an owner.
+            if (!to.IsMod && (!markModded || (Baseline != null && Baseline.Contains(key)))) return;
             // An existing owner is never overwritten.
             if (to.Mod == null) { to.Mod = from.Mod; to.Signals.Add("via:" + why + "(" + from.Mod + ")"); }
             if (to.Status == "vanilla" && (Baseline == null || !Baseline.Contains(key))) to.Status = "mod";

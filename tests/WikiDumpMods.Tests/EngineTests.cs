@@ -139,6 +139,25 @@ namespace WikiDumpMods.Tests
             Assert.Equal(("vanilla", (string)null), (other.Status, other.Mod));
             Assert.Contains(o.Bundles.Cast<JObj>(), b => (string)b["name"] == bundle && (string)b["mod"] == Guid && (int)b["assets"] == 2);
             Assert.Equal(new[] { bundle }, mod.BundleNames);
+
+            // A vanilla recipe of the replaced item stays vanilla and names no owner.
+            o.Baseline.Keys.Add("recipe:Recipe_Shared");
+            o.Registered.Add("recipe:Recipe_Shared");
+            o.Inherit("recipe:Recipe_Shared", "prefab:Shared", "result item", true);
+            Assert.Equal(("vanilla", (string)null), (o.Get("recipe:Recipe_Shared").Status, o.Get("recipe:Recipe_Shared").Mod));
+        }
+
+        [Fact]
+        public void A_partial_baseline_keeps_its_flag_and_covered_set_through_save_and_load()
+        {
+            var b = BaselineOf("prefab:Wood");
+            b.Partial = true;
+            b.Covered.Add("Piece");
+            string path = Path.Combine(Path.GetTempPath(), "baseline-" + System.Guid.NewGuid().ToString("N"), "b.jsonl.gz");
+            b.Save(path);
+            var back = Baseline.Load(path);
+            Assert.True(back.Partial);
+            Assert.Equal(new[] { "Piece" }, back.Covered);
         }
 
         [Fact]

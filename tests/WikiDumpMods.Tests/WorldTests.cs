@@ -118,6 +118,17 @@ namespace WikiDumpMods.Tests
         }
 
         [Fact]
+        public void A_dump_with_no_baseline_path_clears_the_earlier_json_files()
+        {
+            Assert.True(Started.Value);
+            string dir = Path.Combine(Path.GetTempPath(), "out-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "items.json"), "[]");
+            Assert.True(new Dumper(new DumpOptions { OutDir = dir }, new List<ModEntry>(), null, null).Run().MoveNext());
+            Assert.False(File.Exists(Path.Combine(dir, "items.json")));
+        }
+
+        [Fact]
         public void Loc_ranks_config_text_then_the_game_then_pack_text_then_the_captured_table()
         {
             string cfg = Path.Combine(Path.GetTempPath(), "loc-" + Guid.NewGuid().ToString("N"));
