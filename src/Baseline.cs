@@ -51,7 +51,7 @@ namespace WikiDumpMods
             foreach (string s in Enumerable.OrderBy(Covered, x => x, StringComparer.Ordinal)) covered.Add(s);
             top["covered"] = covered;
 
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)));
             using (var f = File.Create(path))
             using (var g = new GZipStream(f, CompressionMode.Compress))
             using (var w = new StreamWriter(g, new UTF8Encoding(false)))

@@ -23,6 +23,8 @@ namespace WikiDumpMods
         public readonly Dictionary<string, JArr> Uses = new Dictionary<string, JArr>();
         public readonly Dictionary<string, JArr> Spawns = new Dictionary<string, JArr>();
         public readonly Dictionary<string, JArr> Refs = new Dictionary<string, JArr>();
+        // The context of each component whose handling threw, with the exception's type as "error".
+        public readonly JArr Errors = new JArr();
 
         public DataIndex(Registry r, Origin o, Loc loc) { _r = r; _o = o; _loc = loc; }
 
@@ -222,7 +224,7 @@ namespace WikiDumpMods
                     ctx["component"] = tn;
                     // One failing component does not stop the scan of the others.
                     try { Handle(tn, c, ctx, found); }
-                    catch (Exception e) { ctx["error"] = e.GetType().Name; }
+                    catch (Exception e) { ctx["error"] = e.GetType().Name; Errors.Add(ctx); }
                 }
         }
 

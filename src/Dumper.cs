@@ -295,6 +295,8 @@ namespace WikiDumpMods
             // The location block is written only when at least one location load was attempted.
             if (_locLoaded + _locFailed > 0)
                 _manifest["locationLoading"] = new JObj { { "loaded", _locLoaded }, { "failed", _locFailed }, { "diagnostics", _locDiag } };
+            // Components that failed in the last index pass or a location scan.
+            if (_ix != null) foreach (JObj e in _ix.Errors) { e["section"] = "index"; _errors.Add(e); }
             _manifest["errors"] = _errors;
             _manifest["totalMs"] = _sw.ElapsedMilliseconds;
             if (_icons != null) _manifest["icons"] = new JObj { { "saved", _icons.Saved }, { "reused", _icons.Reused }, { "failed", _icons.Failed }, { "lastError", _icons.LastError }, { "colorMode", _opt.IconColor } };

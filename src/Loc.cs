@@ -123,7 +123,7 @@ namespace WikiDumpMods
             });
             // Checked after the Replace so the raw string is returned unchanged when it has no
             // token at all.
-            if (!raw.Contains("$")) return raw;   // already plain text, nothing to say
+            if (!Token.IsMatch(raw)) return raw;   // already plain text, nothing to say
             // Example: "$a $b" with only $a known returns $a's text plus the literal "$b"; with
             // neither known it returns null.
             return any ? s : null;                // only tokens and none were known: unresolved

@@ -453,7 +453,7 @@ namespace WikiDumpMods
         {
             if (v.Length >= 2 && v[0] == '"' && v[v.Length - 1] == '"')
             {
-                return v.Substring(1, v.Length - 2).Replace("\\n", "\n").Replace("\\t", "\t").Replace("\\\"", "\"").Replace("\\\\", "\\");
+                return System.Text.RegularExpressions.Regex.Replace(v.Substring(1, v.Length - 2), @"\\([nt""\\])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value);
             }
             if (v.Length >= 2 && v[0] == '\'' && v[v.Length - 1] == '\'')
             {
