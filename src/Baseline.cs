@@ -45,10 +45,10 @@ namespace WikiDumpMods
             JArr keys = new JArr();
             // Ordinal sorting, here and for the entries below, makes repeated saves of the same
             // data byte-identical whatever the set order.
-            foreach (string s in Enumerable.OrderBy(Keys, x => x, StringComparer.Ordinal)) keys.Add(s);
+            foreach (string s in Keys.OrderBy(x => x, StringComparer.Ordinal)) keys.Add(s);
             top["keys"] = keys;
             JArr covered = new JArr();
-            foreach (string s in Enumerable.OrderBy(Covered, x => x, StringComparer.Ordinal)) covered.Add(s);
+            foreach (string s in Covered.OrderBy(x => x, StringComparer.Ordinal)) covered.Add(s);
             top["covered"] = covered;
 
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)));
@@ -59,7 +59,7 @@ namespace WikiDumpMods
                 Json.Write(w, top, -1);
                 // One JSON object per line: metadata first, then a {"k", "fp"} record per entry.
                 w.Write('\n');
-                foreach (var kv in Enumerable.OrderBy(Fp, x => x.Key, StringComparer.Ordinal))
+                foreach (var kv in Fp.OrderBy(x => x.Key, StringComparer.Ordinal))
                 {
                     JObj o = new JObj();
                     foreach (var f2 in kv.Value) o[f2.Key] = f2.Value;
