@@ -137,7 +137,7 @@ namespace WikiDumpMods
                 craft["requirements"] = Requirements(Refl.Get(rec, "m_resources"), Who);
                 // Ownership comes from the recipe object, not the result item, so a mod recipe for
                 // a game item is tagged with the mod.
-                string rkey = Origin.KeyOf(rec); OriginInfo ro = _o.Get(rkey);
+                OriginInfo ro = _o.Get(Origin.KeyOf(rec));
                 if (ro.IsMod) craft["mod"] = ro.Mod ?? "unknown";
                 if (res != null) Add(Sources, res, craft);
 
@@ -242,13 +242,13 @@ namespace WikiDumpMods
                 // m_chance is a percentage. A missing value reads as 100, and the result is
                 // clamped to 0..1. Example: RandomSpawns of 50 and 40 on the path give 0.5 × 0.4 =
                 // 0.2.
-                if (rnd) odds *= Mathf01(Refl.F(Refl.Get(rnd, "m_chance"), 100f) / 100f);
+                if (rnd) odds *= Clamp01(Refl.F(Refl.Get(rnd, "m_chance"), 100f) / 100f);
                 // Stop at the scanned root so RandomSpawns above it do not count.
                 if (ReferenceEquals(x.gameObject, root)) break;
             }
             return odds;
         }
-        static float Mathf01(float v) { return v < 0f ? 0f : v > 1f ? 1f : v; }
+        static float Clamp01(float v) { return v < 0f ? 0f : v > 1f ? 1f : v; }
 
         // A new row of the given type carrying everything else in ctx.
         JObj Clone(JObj ctx, string type) { JObj j = new JObj { { "type", type } }; foreach (KeyValuePair<string, object> kv in ctx) if (kv.Key != "type") j[kv.Key] = kv.Value; return j; }
@@ -355,11 +355,10 @@ namespace WikiDumpMods
                         { object v = Refl.Get(c, f); if (v != null) conv[f.Substring(2)] = Refl.Num(v); }
                         conv.Remove("from");
                         Src(Name(to), conv, found);
-                        JObj inp = Clone(conv, "conversionInput"); Use(Name(from), inp);
+                        Use(Name(from), Clone(conv, "conversionInput"));
                     }
                     { string fuel = Name(Refl.Get(c, "m_fuelItem")); if (fuel != null) Use(fuel, Clone(ctx, "fuel")); }
-                    { string over = Name(Refl.Get(c, "m_overCookedItem")); if (over != null) {
-                        JObj ov = Clone(ctx, "overcooked"); Src(over, ov, found); } }
+                    { string over = Name(Refl.Get(c, "m_overCookedItem")); if (over != null) Src(over, Clone(ctx, "overcooked"), found); }
                     break;
 
                 case "Incinerator":
@@ -423,7 +422,7 @@ namespace WikiDumpMods
                         f["bait"] = Who(bait); f["chance"] = Refl.F(Refl.Get(bt, "m_chance"), 0f);
                         // The source is keyed by the fish prefab's own name, one row per bait. The
                         // matching bait Use row carries the same chance.
-                        Src(((UnityEngine.Object)c.gameObject).name, f, found);
+                        Src(c.gameObject.name, f, found);
                         JObj f2 = Clone(ctx, "bait"); f2["fish"] = f2["from"]; f2.Remove("from"); f2["chance"] = f["chance"]; Use(Name(bait), f2); }
                     break;
 
@@ -458,7 +457,7 @@ namespace WikiDumpMods
                     break; }
 
                 case "Procreation": {
-                    object to = Refl.Get(c, "m_offspring"); if (Name(to) != null) { JObj pr = Clone(ctx, "offspring"); Add(Spawns, Name(to), pr); } break; }
+                    object to = Refl.Get(c, "m_offspring"); if (Name(to) != null) Add(Spawns, Name(to), Clone(ctx, "offspring")); break; }
 
                 case "Growup": {
                     object grown = Refl.Get(c, "m_grownPrefab"); if (Name(grown) != null) { JObj g = Clone(ctx, "growsUpFrom"); g["growTime"] = Refl.Num(Refl.Get(c, "m_growTime")); Add(Spawns, Name(grown), g); } break; }
@@ -545,23 +544,23 @@ namespace WikiDumpMods
         public static double[] ExactOneOfEach(List<double> w, int n)
         {
             // The key has one bit per entry. DropOdds only calls this with 14 or fewer entries.
-            int count = w.Count; var dist = new Dictionary<int, double> { { 0, 1d } }; // bitmask of deleted entries
+            int count = w.Count; var dist = new Dictionary<int, double> { { 0, 1d } }; // bitmask of drawn entries
             for (int draw = 0; draw < n; draw++)
             {
                 var next = new Dictionary<int, double>();
                 foreach (KeyValuePair<int, double> kv in dist)
                 {
                     int taken = kv.Key; double prob = kv.Value;
-                    double remaining = 0d; int last = -1;
-                    // last ends up as the lowest-index entry not yet drawn, or -1 when every entry
+                    double remaining = 0d; int first = -1;
+                    // first ends up as the lowest-index entry not yet drawn, or -1 when every entry
                     // is drawn.
-                    for (int i = 0; i < count; i++) if (((taken >> i) & 1) == 0) { remaining += w[i]; if (last < 0) last = i; }
+                    for (int i = 0; i < count; i++) if (((taken >> i) & 1) == 0) { remaining += w[i]; if (first < 0) first = i; }
                     // More draws than entries: once all are drawn, the state carries its
                     // probability forward unchanged.
-                    if (last < 0)              { Acc(next, taken, prob); continue; }
+                    if (first < 0)             { Acc(next, taken, prob); continue; }
                     // Only zero-weight entries remain, so the lowest-index one is drawn and the
                     // roll still removes an entry.
-                    if (remaining <= 0d)       { Acc(next, taken | (1 << last), prob); continue; }
+                    if (remaining <= 0d)       { Acc(next, taken | (1 << first), prob); continue; }
                     for (int i = 0; i < count; i++)
                         if (((taken >> i) & 1) == 0 && w[i] > 0d) Acc(next, taken | (1 << i), prob * w[i] / remaining);
                 }
@@ -688,7 +687,7 @@ namespace WikiDumpMods
                 // Only references to mod-owned objects are recorded.
                 if (!_o.IsModKey(key)) return;
                 JObj j = new JObj();
-                j["from"] = root ? (JObj)Who(root) : new JObj { { "object", holder.name }, { "kind", holder.GetType().Name } };
+                j["from"] = root ? Who(root) : new JObj { { "object", holder.name }, { "kind", holder.GetType().Name } };
                 if (root && holder is Component cc && cc.gameObject != root) j["child"] = cc.gameObject.name;
                 j["path"] = path;
                 Add(Refs, key, j);
