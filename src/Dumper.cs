@@ -160,8 +160,8 @@ namespace WikiDumpMods
                     if (!_r.Prefabs.TryGetValue(name, out pg)) return false;
                     // This dereferences Baseline without a null check. BaselineCovers has to be
                     // consulted only when a baseline is loaded.
-                    foreach (string fp in _o.Baseline.Covered)
-                        if (Refl.Comp(pg, fp)) return true;
+                    foreach (string tn in _o.Baseline.Covered)
+                        if (Refl.Comp(pg, tn)) return true;
                     return false;
                 };
                 foreach (object o in _r.Recipes) _o.Registered.Add(Origin.KeyOf(o));
@@ -342,8 +342,7 @@ namespace WikiDumpMods
             _loc.Mod = new ModTexts(wanted);
             try
             {
-                string cfg = _opt.ConfigDir;
-                _loc.Mod.Collect(_mods, cfg, _opt.OutDir);
+                _loc.Mod.Collect(_mods, _opt.ConfigDir, _opt.OutDir);
                 _manifest["translationSources"] = _loc.Mod.SourcesRead;
             }
             catch (Exception e) { _errors.Add(new JObj { { "section", "localization.files" }, { "error", e.Message } }); }
@@ -971,16 +970,16 @@ namespace WikiDumpMods
                 o.Opt("referencedBy", Of(_ix.Refs, key));
                 o["origin"] = _o.Get(key).ToJson();
                 o["shared"] = Ser.Node(shared, 5);
-                JObj fp = new JObj();
+                JObj components = new JObj();
                 foreach (Component c in go.GetComponents(typeof(MonoBehaviour)))
                 {
                     string tn = c.GetType().Name;
                     // Components that carry no item data, and Unity's own components, are skipped
                     // to keep the output small.
                     if (tn == "ItemDrop" || tn == "ZNetView" || tn == "ZSyncTransform" || c.GetType().Assembly.GetName().Name.StartsWith("Unity")) continue;
-                    fp[tn] = Ser.Node(c, 3);
+                    components[tn] = Ser.Node(c, 3);
                 }
-                o.Opt("components", fp);
+                o.Opt("components", components);
                 Track(key, "items", go.name, name);
                 items.Add(o);
             }
@@ -1047,14 +1046,14 @@ namespace WikiDumpMods
                 p.Opt("obtain", SourcesExceptCraft(go.name));
                 p.Opt("referencedBy", Of(_ix.Refs, key));
                 p["origin"] = _o.Get(key).ToJson();
-                JObj fp = new JObj();
+                JObj components = new JObj();
                 foreach (Component c in go.GetComponents(typeof(MonoBehaviour)))
                 {
                     string tn = c.GetType().Name;
                     if (tn == "ZNetView" || c.GetType().Assembly.GetName().Name.StartsWith("Unity")) continue;
-                    fp[tn] = Ser.Node(c, 3);
+                    components[tn] = Ser.Node(c, 3);
                 }
-                p["components"] = fp;
+                p["components"] = components;
                 if (InScope(key)) Track(key, "pieces", go.name, name);
                 pieces.Add(p);
             }

@@ -316,14 +316,13 @@ namespace WikiDumpMods
                 // Streamed scene bundles throw on GetAllAssetNames, so they are listed with zero
                 // assets.
                 bool isStream = Refl.B(Refl.Get(b, "isStreamedSceneAssetBundle"));
-                string[] files;
+                string[] assets;
                 if (isStream) {
                     // A scene bundle's asset names cannot be listed.
-                    files = new string[0];
+                    assets = new string[0];
                 } else {
-                    files = Refl.Call(b, "GetAllAssetNames") as string[] ?? new string[0];
+                    assets = Refl.Call(b, "GetAllAssetNames") as string[] ?? new string[0];
                 }
-                var assets = files;
 
                 Bundles.Add(new JObj {
                     { "name", name }, { "mod", mod == null ? null : mod.Guid }, { "assets", assets.Length }

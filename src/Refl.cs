@@ -28,8 +28,7 @@ namespace WikiDumpMods
             // Valheim's own code first, then the engine, then everything else, so a name
             // that another loaded mod happens to shadow still resolves to the game's type.
             var all = AppDomain.CurrentDomain.GetAssemblies();
-            var order = new[] { 0, 1, 2 };
-            foreach (var pass in order)
+            foreach (var pass in new[] { 0, 1, 2 })
             {
                 foreach (var asm in all)
                 {
